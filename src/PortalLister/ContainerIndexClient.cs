@@ -112,7 +112,7 @@ internal static class ContainerIndexClient
         foreach (var c in _containers.Values)
         {
             if (c.isPrivate && c.creator != me) continue;
-            foreach (var (item, quality, stack) in c.items)
+            foreach (var (item, stack, quality) in c.items)
             {
                 if (!inverted.TryGetValue(item, out var list))
                     inverted[item] = list = new List<ItemLocation>();
