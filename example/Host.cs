@@ -17,8 +17,9 @@ public static class Host
 {
     public const float FrameSeconds = 0.02f;
     public const long PlayerID = 1001L;
-    static readonly Dictionary<string, ZDO> s_objects = new Dictionary<string, ZDO>();
-    static readonly Dictionary<string, GameObject> s_loaded = new Dictionary<string, GameObject>();
+    // What the script built, by its id: the world objects and the loaded chests.
+    public static readonly Dictionary<string, ZDO> Objects = new Dictionary<string, ZDO>();
+    public static readonly Dictionary<string, GameObject> Loaded = new Dictionary<string, GameObject>();
     static bool s_client;
 
     public static void Main(string[] args)
@@ -50,17 +51,17 @@ public static class Host
             case "word": Localization.instance.m_translations[a[1]] = rest; break;
             case "prefab": Prefab(a); break;
             case "portal": Create(a[1], a[2], Vec(a, 4)).Set("tag", a[3]); break;
-            case "rename": s_objects[a[1]].Set("tag", a[2]); break;
+            case "rename": Objects[a[1]].Set("tag", a[2]); break;
             case "chest":
                 var chest = Create(a[1], a[2], Vec(a, 3));
                 chest.Set(ZDOVars.s_creator, a[6] == "me" ? PlayerID : long.Parse(a[6]));
                 Fill(chest, a.Skip(7));
-                s_loaded[a[1]] = ZNetScene.instance.CreateObject(chest);
+                Loaded[a[1]] = ZNetScene.instance.CreateObject(chest);
                 break;
-            case "fill": Fill(s_objects[a[1]], a.Skip(2)); break;
+            case "fill": Fill(Objects[a[1]], a.Skip(2)); break;
             case "remove":
-                ZDOMan.instance.DestroyZDO(s_objects[a[1]]);
-                if (s_loaded.TryGetValue(a[1], out var loaded)) Object.Destroy(loaded);
+                ZDOMan.instance.DestroyZDO(Objects[a[1]]);
+                if (Loaded.TryGetValue(a[1], out var loaded)) Object.Destroy(loaded);
                 break;
             case "spawn": Game.instance.SpawnPlayer(Vec(a, 1)); break;
             case "move": Player.m_localPlayer.transform.position = Vec(a, 1); break;
@@ -103,7 +104,7 @@ public static class Host
     }
 
     static ZDO Create(string id, string prefab, Vector3 pos) =>
-        s_objects[id] = ZDOMan.instance.CreateNewZDO(pos, prefab.GetStableHashCode());
+        Objects[id] = ZDOMan.instance.CreateNewZDO(pos, prefab.GetStableHashCode());
 
     // Items as prefab:stack:quality.
     static void Fill(ZDO zdo, IEnumerable<string> items)
