@@ -237,9 +237,12 @@ public class PluginTests
         Run("press F11");
         bool open = ContainerUI.IsOpen;
         var cursor = Cursor.lockState;
+        var search = Host.Screen();
         Run("click X");
         Assert.True(open);
         Assert.Equal(CursorLockMode.None, cursor);
+        Assert.Contains("[Search items...]", search);
+        Assert.Equal("$text_input_hint", ((TMPro.TMP_Text)TextInput.instance.m_inputField.placeholder).text);
         Assert.False(ContainerUI.IsOpen);
         Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
         Run("press F11", "press F11");
