@@ -84,6 +84,6 @@ namespace UnityEngine
         public static float Repeat(float t, float length) => Math.Min(Math.Max(t - (float)Math.Floor(t / length) * length, 0f), length);
         public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
         public static float Sin(float f) => (float)Math.Sin(f);
-        public static float Clamp01(float v) => v < 0f ? 0f : v > 1f ? 1f : v;
+        internal static float Clamp01(float v) => v < 0f ? 0f : v > 1f ? 1f : v;
     }
 }

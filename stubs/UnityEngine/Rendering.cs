@@ -27,9 +27,8 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
-            new Sprite { texture = texture, rect = rect };
+            new Sprite { texture = texture };
     }
 
     public class Material : Object
@@ -49,7 +48,6 @@ namespace UnityEngine
 
         public void SetFloat(string name, float value) => m_floats[name] = value;
         public void SetColor(string name, Color value) => m_colors[name] = value;
-        public Color GetColor(string name) => m_colors.TryGetValue(name, out var c) ? c : default;
         public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
         public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
     }

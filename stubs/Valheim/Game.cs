@@ -70,10 +70,7 @@ public class Minimap
     public class PinData
     {
         public string m_name;
-        public PinType m_type;
         public Vector3 m_pos;
-        public bool m_save;
-        public bool m_checked;
         public Sprite m_icon;
         public Image m_iconElement;
     }
@@ -84,7 +81,7 @@ public class Minimap
 
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked)
     {
-        var pin = new PinData { m_pos = pos, m_type = type, m_name = name, m_save = save, m_checked = isChecked };
+        var pin = new PinData { m_pos = pos, m_name = name };
         m_pins.Add(pin);
         return pin;
     }

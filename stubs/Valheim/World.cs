@@ -83,7 +83,7 @@ public class ZDO
     internal bool m_valid = true;
     internal int m_prefab;
     Vector3 m_position;
-    Quaternion m_rotation = Quaternion.identity;
+    readonly Quaternion m_rotation = Quaternion.identity;
     readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
     readonly Dictionary<int, long> m_longs = new Dictionary<int, long>();
     readonly Dictionary<int, byte[]> m_byteArrays = new Dictionary<int, byte[]>();
@@ -96,7 +96,6 @@ public class ZDO
     public Vector3 GetPosition() => m_position;
     public Quaternion GetRotation() => m_rotation;
     public void SetPosition(Vector3 pos) => m_position = pos;
-    public void SetRotation(Quaternion rot) => m_rotation = rot;
 
     public string GetString(string name, string defaultValue = "") =>
         m_strings.TryGetValue(name.GetStableHashCode(), out var v) ? v : defaultValue;
