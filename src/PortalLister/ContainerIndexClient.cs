@@ -71,6 +71,8 @@ internal static class ContainerIndexClient
                 RequestFull();
                 return;
             }
+            // A delta that ends at or before the current version holds older data than the index.
+            if (to <= _version) return;
 
             int changed = pkg.ReadInt();
             for (int i = 0; i < changed; i++)

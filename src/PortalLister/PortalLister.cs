@@ -182,29 +182,29 @@ namespace PortalLister
     static class OnPlayerSpawnedPatch
     {
         /// <summary>
-        /// Set once per process; later spawns (respawn, relog) do not start the coroutines a second
-        /// time.
+        /// The local player object the coroutines were started on; a respawn or relog spawns a new
+        /// object, and they start again on it.
         /// </summary>
-        static bool _started = false;
+        static Player _startedOn;
         /// <summary>
         /// Keyed by PortalKey (rounded x,z), so two portals within the same rounded metre in x and
         /// z share one entry and the later one wins.
         /// </summary>
         static readonly Dictionary<string, (Vector3 pos, string tag, Quaternion rot)> _knownPortals = new Dictionary<string, (Vector3, string, Quaternion)>();
         static readonly List<Minimap.PinData> _activePins = new List<Minimap.PinData>();
-        static bool _rpcRegistered = false;
+        static ZRoutedRpc _rpcRegisteredOn;
         static int _lastLoggedCount = -1;
         internal static IReadOnlyDictionary<string, (Vector3 pos, string tag, Quaternion rot)> KnownPortals => _knownPortals;
 
         static void Postfix(Player __instance)
         {
-            if (_started) return;
+            if (_startedOn == __instance) return;
             // OnSpawned runs for every player object this client ever spawns, not just the local one -
             // can't count on whether the local player's object exists yet (or at all) at this point.
             if (__instance == null || __instance != Player.m_localPlayer) return;
-            // The flag is set before starting the coroutines, so a second OnSpawned during startup
-            // cannot launch duplicates.
-            _started = true;
+            // Set before starting the coroutines, so a second OnSpawned for the same object cannot
+            // launch duplicates.
+            _startedOn = __instance;
             // Both coroutines belong to the local player object and end when that object is
             // destroyed.
             __instance.StartCoroutine(WaitForRpcAndRegister());
@@ -227,14 +227,14 @@ namespace PortalLister
                 yield break;
             }
 
-            // Handlers are registered at most once per process, since a second Register for the
-            // same name would replace the first.
-            if (!_rpcRegistered)
+            // Handlers are registered once per RPC instance, since a second Register for the same
+            // name would replace the first; a new world brings a new instance without them.
+            if (_rpcRegisteredOn != ZRoutedRpc.instance)
             {
                 ZRoutedRpc.instance.Register<ZPackage>(Protocol.Portals, OnReceivePortalsFromServer);
                 ZRoutedRpc.instance.Register<ZPackage>(Protocol.ContainersFull, ContainerIndexClient.OnFull);
                 ZRoutedRpc.instance.Register<ZPackage>(Protocol.ContainersDelta, ContainerIndexClient.OnDelta);
-                _rpcRegistered = true;
+                _rpcRegisteredOn = ZRoutedRpc.instance;
                 ContainerIndexClient.RequestFull();
                 PortalListerPlugin.WriteLog("Registered listeners and requested a snapshot from the server.");
             }
@@ -527,9 +527,8 @@ namespace PortalLister
                 if (_labels.TryGetValue(kvp.Key, out var existing) && existing != null)
                 {
                     var tmp = existing.GetComponent<TextMeshPro>();
-                    // Rotation is only refreshed when the text changes; a rotation-only change
-                    // leaves the label facing the old way.
-                    if (tmp != null && tmp.text != kvp.Value.tag)
+                    // A new text or a turned portal refreshes both text and rotation.
+                    if (tmp != null && (tmp.text != kvp.Value.tag || existing.transform.rotation != kvp.Value.rot * Quaternion.Euler(0f, 180f, 0f)))
                     {
                         tmp.text = kvp.Value.tag;
                         existing.transform.rotation = kvp.Value.rot * Quaternion.Euler(0f, 180f, 0f);

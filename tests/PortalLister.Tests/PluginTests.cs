@@ -107,7 +107,7 @@ public class PluginTests
     }
 
     [Fact]
-    public void ClientPortals_NewRenamedRemoved_EmptyListAndOtherVersionIgnored()
+    public void ClientPortals_NewRenamedRemoved_EmptyListAndOtherVersionIgnored_ScanGoesOnAfterRespawn()
     {
         Assert.Contains("NEW: found 'C4'", Log("portal c4a portal_wood C4 40000 0 0", "portal c4b portal_wood C4gone 40010 0 0", "run 31"));
         var log = Log("rename c4a C4new", "remove c4b", "run 31");
@@ -117,6 +117,12 @@ public class PluginTests
         Assert.Contains("Server reported 0 portals while", Log(() => Send(Protocol.Portals, 3, 0)));
         Assert.Contains("Ignoring portal list with protocol v2", Log(() => Send(Protocol.Portals, 2, 0)));
         Assert.Equal(known, OnPlayerSpawnedPatch.KnownPortals.Count);
+        // The player dies: its object goes, and a new one spawns.
+        UnityEngine.Object.Destroy(Player.m_localPlayer.gameObject);
+        Run("run 1", "spawn 0 0 0");
+        Verbose(true);
+        try { Assert.Contains("[tick 1 (t+30s)]", Log("run 31")); }
+        finally { Verbose(false); }
     }
 
     [Fact]
