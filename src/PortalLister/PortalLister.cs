@@ -527,11 +527,12 @@ namespace PortalLister
                 if (_labels.TryGetValue(kvp.Key, out var existing) && existing != null)
                 {
                     var tmp = existing.GetComponent<TextMeshPro>();
+                    var labelRot = kvp.Value.rot * Quaternion.Euler(0f, 180f, 0f);
                     // A new text or a turned portal refreshes both text and rotation.
-                    if (tmp != null && (tmp.text != kvp.Value.tag || existing.transform.rotation != kvp.Value.rot * Quaternion.Euler(0f, 180f, 0f)))
+                    if (tmp != null && (tmp.text != kvp.Value.tag || existing.transform.rotation != labelRot))
                     {
                         tmp.text = kvp.Value.tag;
-                        existing.transform.rotation = kvp.Value.rot * Quaternion.Euler(0f, 180f, 0f);
+                        existing.transform.rotation = labelRot;
                         renamed++;
                     }
                     continue;
