@@ -29,11 +29,11 @@ namespace PortalLister
             pkg.Write(s.creator);
             pkg.Write(s.isPrivate);
             pkg.Write(s.items.Count);
-            foreach (var (name, need, stack) in s.items)
+            foreach (var (name, stack, quality) in s.items)
             {
                 pkg.Write(name ?? "");
-                pkg.Write(need);
                 pkg.Write(stack);
+                pkg.Write(quality);
             }
         }
 
