@@ -25,7 +25,7 @@ internal static class ContainerIndexClient
         // Requests are limited to one per 5 s. The -999 start lets the first request through.
         if (UnityEngine.Time.time - _lastRequest < 5f) return;
         _lastRequest = UnityEngine.Time.time;
-        ZRoutedRpc.instance.InvokeRoutedRPC(0L, "PortalLister_Request_v3");
+        ZRoutedRpc.instance.InvokeRoutedRPC(0L, Protocol.Request);
         PortalListerPlugin.VerboseLog("Requested a full snapshot from the server.");
     }
 
@@ -97,8 +97,8 @@ internal static class ContainerIndexClient
 
     internal static bool CheckVersion(int version, string what)
     {
-        if (version == 3) return true;
-        PortalListerPlugin.WriteLog($"[RPC] Ignoring {what} with protocol v{version} (this client speaks v{3}) - update the plugin on the server and all clients.");
+        if (version == Protocol.Version) return true;
+        PortalListerPlugin.WriteLog($"[RPC] Ignoring {what} with protocol v{version} (this client speaks v{Protocol.Version}) - update the plugin on the server and all clients.");
         return false;
     }
 

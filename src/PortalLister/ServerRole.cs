@@ -47,7 +47,7 @@ namespace PortalLister
 
             // Clients call this to get a full portal and container snapshot for the sender's peer
             // id.
-            ZRoutedRpc.instance.Register("PortalLister_Request_v3", new Action<long>(OnRequest));
+            ZRoutedRpc.instance.Register(Protocol.Request, OnRequest);
             plugin.StartCoroutine(PortalLoop());  // Portal tags - already synced via ZDO, no scan needed.
             plugin.StartCoroutine(ContainerLoop()); // Container contents - server-side scan required.
         }
@@ -145,8 +145,8 @@ namespace PortalLister
             {
                 var portals = CurrentPortals();
                 var pkg = new ZPackage();
-                // Leading 3 is the protocol version, matching the _v3 RPC names.
-                pkg.Write(3);
+                // The protocol version leads, matching the _v3 RPC names.
+                pkg.Write(Protocol.Version);
                 pkg.Write(portals.Count);
                 foreach (ZDO z in portals)
                 {
@@ -155,7 +155,7 @@ namespace PortalLister
                     pkg.Write(z.GetRotation());
                 }
                 // Target 0 broadcasts to every peer; a peer id answers a single request.
-                ZRoutedRpc.instance.InvokeRoutedRPC(target, "PortalLister_Portals_v3", pkg);
+                ZRoutedRpc.instance.InvokeRoutedRPC(target, Protocol.Portals, pkg);
                 PortalListerPlugin.VerboseLog($"[server] Sent {portals.Count} portal(s) to {Who(target)}.");
             }
             catch (Exception e) { PortalListerPlugin.WriteLog("[server] SendPortals ERROR: " + e); }
@@ -168,14 +168,14 @@ namespace PortalLister
             try
             {
                 var pkg = new ZPackage();
-                pkg.Write(3);
+                pkg.Write(Protocol.Version);
                 // Carries the current version so a client can line up later deltas against this
                 // snapshot.
                 pkg.Write(ContainerTracker.Version);
                 pkg.Write(ContainerTracker.Snapshots.Count);
                 foreach (var kvp in ContainerTracker.Snapshots)
                     Protocol.WriteContainer(pkg, kvp.Key, kvp.Value);
-                ZRoutedRpc.instance.InvokeRoutedRPC(target, "PortalLister_ContainersFull_v3", pkg);
+                ZRoutedRpc.instance.InvokeRoutedRPC(target, Protocol.ContainersFull, pkg);
                 PortalListerPlugin.WriteLog($"[server] Sent full container index ({ContainerTracker.Snapshots.Count}) to {Who(target)}.");
             }
             catch (Exception e) { PortalListerPlugin.WriteLog("[server] SendFull ERROR: " + e); }
@@ -193,7 +193,7 @@ namespace PortalLister
                 var removed = changed.Where(id => !ContainerTracker.Snapshots.ContainsKey(id)).ToList();
 
                 var pkg = new ZPackage();
-                pkg.Write(3);
+                pkg.Write(Protocol.Version);
                 // Both the old and the new version are sent so clients can tell whether this delta
                 // follows the state they hold, for example v4 to v7.
                 pkg.Write(_sentContainerVersion);
@@ -205,7 +205,7 @@ namespace PortalLister
                 foreach (ZDOID id in removed)
                     pkg.Write(id);
 
-                ZRoutedRpc.instance.InvokeRoutedRPC(0L, "PortalLister_ContainersDelta_v3", pkg);
+                ZRoutedRpc.instance.InvokeRoutedRPC(0L, Protocol.ContainersDelta, pkg);
                 PortalListerPlugin.VerboseLog($"[server] Sent container delta v{_sentContainerVersion}->v{ContainerTracker.Version}: {changedWithData.Count} changed, {removed.Count} removed.");
                 // Set only after a successful broadcast. The changes were already taken, so if
                 // sending throws they are not included in a later delta.
