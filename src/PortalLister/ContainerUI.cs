@@ -253,14 +253,14 @@ namespace PortalLister
         private static void SetTab(Button b, string text, bool active)
         {
             ValheimShared.UiClone.SetLabel(b.gameObject, text);
-            var text2 = ValheimShared.UiClone.LabelOf(b.gameObject);
-            if (text2 == null) return;
-            text2.color = active ? HighlightColor : NormalColor;
-            text2.fontStyle = active ? FontStyles.Bold : FontStyles.Normal;
+            var label = ValheimShared.UiClone.LabelOf(b.gameObject);
+            if (label == null) return;
+            label.color = active ? HighlightColor : NormalColor;
+            label.fontStyle = active ? FontStyles.Bold : FontStyles.Normal;
         }
 
         /// <summary>
-        /// Null when no input field could be cloned, in which case everything matches.
+        /// Empty when no input field could be cloned, in which case everything matches.
         /// </summary>
         private static string Query => _search != null ? _search.text.Trim() : "";
 

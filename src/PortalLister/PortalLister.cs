@@ -71,8 +71,8 @@ namespace PortalLister
         {
             // Perf is switched every frame from config, so setting LogSlowFramesMs to 0 at runtime
             // turns timing off without a restart.
-            ValheimShared.Perf.Enabled = SlowFrameMs.Value > 0;
-            ValheimShared.Perf.BeginFrame(WriteLog, SlowFrameMs.Value);
+            Perf.Enabled = SlowFrameMs.Value > 0;
+            Perf.BeginFrame(WriteLog, SlowFrameMs.Value);
             // Hotkeys and the finder only run in-world; on the main menu there is no local player
             // and nothing to toggle.
             if (Player.m_localPlayer == null) return;
