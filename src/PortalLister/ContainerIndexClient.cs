@@ -84,8 +84,7 @@ internal static class ContainerIndexClient
             for (int i = 0; i < removed; i++)
                 _containers.Remove(pkg.ReadZDOID());
 
-            // Max keeps an older delta from lowering the version.
-            _version = Math.Max(_version, to);
+            _version = to;
             Rebuild();
             PortalListerPlugin.VerboseLog($"[RPC] Container delta applied: {changed} changed, {removed} removed, now v{_version}.");
         }
