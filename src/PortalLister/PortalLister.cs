@@ -527,7 +527,7 @@ namespace PortalLister
                 if (_labels.TryGetValue(kvp.Key, out var existing) && existing != null)
                 {
                     var tmp = existing.GetComponent<TextMeshPro>();
-                    var labelRot = kvp.Value.rot * Quaternion.Euler(0f, 180f, 0f);
+                    var labelRot = LabelRotation(kvp.Value.rot);
                     // A new text or a turned portal refreshes both text and rotation.
                     if (tmp != null && (tmp.text != kvp.Value.tag || existing.transform.rotation != labelRot))
                     {
@@ -577,6 +577,10 @@ namespace PortalLister
             return _sharedMaterial;
         }
 
+        // Turned 180 degrees about Y so the text reads correctly from the portal's front. Sync
+        // compares against this, so a label is refreshed only when its portal turns.
+        static Quaternion LabelRotation(Quaternion portalRot) => portalRot * Quaternion.Euler(0f, 180f, 0f);
+
         static GameObject CreateLabel(Vector3 pos, string tag, Quaternion rot)
         {
             var go = new GameObject("PortalLister_Label_" + tag);
@@ -584,8 +588,7 @@ namespace PortalLister
             if (Player.m_localPlayer != null) go.layer = Player.m_localPlayer.gameObject.layer;
             // Lifts the label 2 units above the portal's stored position.
             go.transform.position = pos + Vector3.up * 2f;
-            // Turned 180 degrees about Y so the text reads correctly from the portal's front.
-            go.transform.rotation = rot * Quaternion.Euler(0f, 180f, 0f);
+            go.transform.rotation = LabelRotation(rot);
             go.transform.localScale = Vector3.one;
 
             var tmp = go.AddComponent<TextMeshPro>();
